@@ -46,11 +46,10 @@ namespace Evritra.Vantage.Installer
 
         public void QuickCleanInstall()
         {
-            string QCRegistryKey = QCPath;
             RegistryKeyVlaue[] rkeyVlauenames = new RegistryKeyVlaue[2];
             rkeyVlauenames[0] = new RegistryKeyVlaue(RegistryKey_UsageTime, Encrypt(DateTime.Now.AddDays(-1).ToString()), RegistryValueKind.Binary);
             rkeyVlauenames[1] = new RegistryKeyVlaue(RegistryKey_UsageCount, Encrypt((0).ToString()), RegistryValueKind.Binary);
-            RecordData(QCRegistryKey, rkeyVlauenames);
+            RecordData(QCPath, rkeyVlauenames);
         }
 
         public void QuickCleanUnInstall()
