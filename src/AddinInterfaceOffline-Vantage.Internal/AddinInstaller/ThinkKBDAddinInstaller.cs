@@ -88,7 +88,7 @@ namespace Evritra.Vantage.Installer
         }
 
 
-        public static void RecordData(string path, params RegistryKeyVlaue[] valueName)
+        public static void RecordData(string path, params RegistryKeyVlaue[] values)
         {
             RegistryKey registry = null;
             try
@@ -99,7 +99,7 @@ namespace Evritra.Vantage.Installer
                     registry = Registry.CurrentUser.CreateSubKey(path, true);
                 }
 
-                foreach (var item in valueName)
+                foreach (var item in values)
                 {
                     registry?.SetValue(item.ValueName, item.Value, item.DataType);
                 }
